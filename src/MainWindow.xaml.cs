@@ -21,6 +21,8 @@ using Path = System.IO.Path;
 
 namespace Voicehandler
 {
+    public delegate void MethodInvoker();
+
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
@@ -697,8 +699,13 @@ namespace Voicehandler
         /// </summary>
         private bool LoadVoice(string asFilename, bool abGlobal = false, bool abSilent = false)
         {
-            Properties.Settings.Default.LastFile = "";
-            AppTitle = "Voice Handler";
+            // A global load is not the document, so it leaves LastFile, Recent Files and the
+            // title alone.
+            if (!abGlobal)
+            {
+                Properties.Settings.Default.LastFile = "";
+                AppTitle = "Voice Handler";
+            }
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             try
@@ -765,10 +772,13 @@ namespace Voicehandler
             }
 
             // Set only after a successful load. PushRecentFile reads it to update the recent list.
-            Properties.Settings.Default.LastFile = asFilename;
-            PushRecentFile();
+            if (!abGlobal)
+            {
+                Properties.Settings.Default.LastFile = asFilename;
+                PushRecentFile();
 
-            AppTitle = "Voice Handler: " + Path.GetFileNameWithoutExtension(asFilename);
+                AppTitle = "Voice Handler: " + Path.GetFileNameWithoutExtension(asFilename);
+            }
 
             ApplicationSettings.CacheAudioFiles("");
             return true;
@@ -967,8 +977,9 @@ namespace Voicehandler
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 GenerateSpeech speech = new GenerateSpeech();
-                // The second menu item selects overwrite mode; both items share this handler.
-                speech.BeginGenerateSpeech(mSubjectCollection, dlg.SelectedPath, sender == mAutoGenerate2);
+                // Both items share this handler: the first writes only changed sounds, the
+                // second (Overwrite) regenerates every sound.
+                speech.BeginGenerateSpeech(mSubjectCollection, dlg.SelectedPath, sender == mAutoGenerate1);
                 speech.ShowDialog();
             }
         }

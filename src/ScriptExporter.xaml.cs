@@ -332,6 +332,7 @@ namespace Voicehandler
             mSelectCharacters.IsChecked = Properties.Settings.Default.ExportSelectCharacters;
 
             mRadioFolder.IsChecked = Properties.Settings.Default.ExportFolder;
+            mRadioSingleFile.IsChecked = !Properties.Settings.Default.ExportFolder;
             mSingleFile.IsChecked = Properties.Settings.Default.ExportSingleFile;
 
             // The single-workbook option applies only to folder sources.
@@ -470,6 +471,12 @@ namespace Voicehandler
         {
             foreach (XmlElement subject in subjects)
             {
+                // AnalyseSubject counts only lines marked as passing, which on this path nothing
+                // else marks.
+                bool subtitleIfMissing = GetAttr(subject, "ShowSubtitlesIfMissing", "true").ToLower() == "true";
+                foreach (XmlElement line in subject.GetElementsByTagName("Line"))
+                    if (CheckFilter(line, subtitleIfMissing))
+                        line.SetAttribute("ExportPassesFilter", "True");
                 AnalyseSubject(subject);
             }
         }
@@ -727,10 +734,9 @@ namespace Voicehandler
         public static bool CompareDifference(string a, string b)
         {
             int aPos = 0, bPos = 0;
-            // The loop ends as soon as either string runs out, so the extra tail of a longer
-            // string is never checked; "abc" and "abcdef" compare equal, and an empty string
-            // equals anything.
-            while (aPos < a.Length && bPos < b.Length)
+            // The loop runs until both strings are used up; a used-up string yields '\0', so a
+            // longer tail with any letter or digit makes them differ.
+            while (aPos < a.Length || bPos < b.Length)
             {
                 char A = NextLowerCaseCharacter(a, ref aPos);
                 char B = NextLowerCaseCharacter(b, ref bPos);
@@ -1343,12 +1349,12 @@ namespace Voicehandler
 
                     //check the key first
                     string categoryName = "Voices_" + mExportState.currentVoiceFile;
-                    if (!mDiffDictionary.ContainsKey(categoryName))
-                        continue;
 
                     // A sound that matches its diff entry does not make the subject pass; one new
-                    // or changed sound is enough, which is why the loop breaks.
-                    if (mDiffDictionary[categoryName].ContainsKey(exportId)
+                    // or changed sound, or a voice file missing from the diff, is enough, which is
+                    // why the loop breaks.
+                    if (mDiffDictionary.ContainsKey(categoryName)
+                        && mDiffDictionary[categoryName].ContainsKey(exportId)
                         && CompareDifference(mDiffDictionary[categoryName][exportId], text))
                         continue;
 
@@ -1455,8 +1461,7 @@ namespace Voicehandler
                             if (mDiffDictionary[categoryName].ContainsKey(LangFileID))
                             {
                                 // With a diff file loaded, sounds unchanged from the diff are left
-                                // out; unlike the first pass, a sound with no matching category or
-                                // ID is still written.
+                                // out; a sound with no matching category or ID is still written.
                                 if(CompareDifference(mDiffDictionary[categoryName][LangFileID], text))
                                     continue;
                             }

@@ -9,6 +9,15 @@ using System.Windows.Shapes;
 
 namespace Voicehandler
 {
+	public enum SettingMessageBoxType
+	{
+		Character,
+		Effect,
+		EventScene,
+		VoiceScene,
+		Owner
+	}
+
 	/// <summary>
 	/// Interaction logic for SettingMessageBox.xaml
 	/// </summary>

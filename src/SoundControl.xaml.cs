@@ -17,6 +17,12 @@ using Clipboard = System.Windows.Clipboard;
 
 namespace Voicehandler
 {
+    [Flags]
+    public enum SearchOptions
+    {
+        Text = 1
+    }
+
     /// <summary>
     /// Interaction logic for SoundControl.xaml
     /// </summary>
@@ -310,12 +316,7 @@ namespace Voicehandler
         {
             if (e.Key == Key.Return)
             {
-                // This assumes the control sits exactly three Grids deep under a VoiceControl. Any
-                // other nesting gives a null Grid before the VoiceControl check is reached.
-                Grid loGrid = this.Parent as Grid;
-                Grid loGrid2 = loGrid.Parent as Grid;
-                Grid loGrid3 = loGrid2.Parent as Grid;
-                VoiceControl loVCtrl = loGrid3.Parent as VoiceControl;
+                VoiceControl loVCtrl = App.GetFirstParentOfType(this, typeof(VoiceControl)) as VoiceControl;
                 if (null != loVCtrl)
                 {
                     loVCtrl.AddSoundControl(this, true);
@@ -334,15 +335,9 @@ namespace Voicehandler
             this.mTxtText.Focus();
         }
 
-        /// <summary>
-        /// This relies on the same fixed three-Grid nesting as the Return handler.
-        /// </summary>
         private void Remove_Click(object sender, RoutedEventArgs e)
         {
-            Grid loGrid = this.Parent as Grid;
-            Grid loGrid2 = loGrid.Parent as Grid;
-            Grid loGrid3 = loGrid2.Parent as Grid;
-            VoiceControl loVCtrl = loGrid3.Parent as VoiceControl;
+            VoiceControl loVCtrl = App.GetFirstParentOfType(this, typeof(VoiceControl)) as VoiceControl;
             if (null != loVCtrl)
             {
                 loVCtrl.RemoveControl( this );

@@ -837,7 +837,7 @@ namespace Voicehandler
                         afVolume *= fV;
                 }
             }
-            return App.GenerateFileName(sceneName, subjectName, alLine, charType, alSound) + ".ogg";
+            return App.GenerateFileName(sceneName, subjectName, alLine + 1, charType, alSound + 1) + ".ogg";
         }
         float mfVoiceOffset = 0.0f;
         float mfVoicePadding = 0.0f;
