@@ -27,8 +27,11 @@ namespace Voicehandler
         [Option("textStatus", Default ="PWRS", HelpText = "Text Status - (P)laceholder/(W)ritten/(R)ecordable/(S)hippable")]
         public string TextStatus { get; set; }
     
+        /// <summary>
+        /// Takes a value, so "--singleFile false" writes one workbook per voice file.
+        /// </summary>
         [Option("singleFile", Default = true, HelpText = "One Excel file or many?")]
-        public bool SingleFile { get; set; }
+        public bool? SingleFile { get; set; }
     
         [Option("stats", Default = false, HelpText = "Include stats sheet?")]
         public bool Stats { get; set; }

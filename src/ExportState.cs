@@ -317,16 +317,15 @@ namespace Voicehandler
 
         /// <summary>
         /// Undoes the AddSubjectHeader call just made, when no lines followed it, and must be
-        /// passed the same desc and type. row-- passes the old row to DeleteRow and then decrements
-        /// it, so this deletes the empty row at the cursor and the one above. It does not step back
-        /// onto the last written header row itself.
+        /// passed the same desc and type. --row steps back onto each written header row before
+        /// deleting it, so the next row is written where the header was.
         /// </summary>
         public void RemoveSubjectHeader(string sName, string sSubjectDesc, string sSubjectType)
         {
-            currentSheet.DeleteRow(row--);
+            currentSheet.DeleteRow(--row);
             if (sSubjectDesc.Length > 0 || sSubjectType.Length > 0)
             {
-                currentSheet.DeleteRow(row--);
+                currentSheet.DeleteRow(--row);
             }
         }
 

@@ -382,6 +382,13 @@ new MethodInvoker(
             {
                 MessageBox.Show("Error: " + e.Message + "\n\n" + e.Source, "Error");
             }
+
+            // Frees what libogg and libvorbis allocated for this sound.
+            NativeMethods.ogg_stream_clear(ref oggStreamState);
+            NativeMethods.vorbis_block_clear(ref vorbisBlock);
+            NativeMethods.vorbis_dsp_clear(ref vorbisDspState);
+            NativeMethods.vorbis_comment_clear(ref vorbisComment);
+            NativeMethods.vorbis_info_clear(ref vorbisInfo);
         }
 
         private void button2_Click(object sender, RoutedEventArgs e)

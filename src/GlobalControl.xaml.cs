@@ -650,6 +650,7 @@ namespace Voicehandler
                 // Add the voice
                 lastVoices.Add(voice.VoiceInfo.Name);
             }
+            synth.Dispose();
 
             string item = "";
 

@@ -42,6 +42,12 @@ namespace Voicehandler
         long mfLocalFileDelay = -1000;
 
         string _SpeechPath = "";
+
+        /// <summary>
+        /// Set by the Close command once it has asked about unsaved changes, so that
+        /// Window_Closing does not ask again.
+        /// </summary>
+        bool mbChangesChecked = false;
         #endregion // Member variables
 
         #region General functions
@@ -212,7 +218,7 @@ namespace Voicehandler
         private FileSystemWatcher TrackFileChanges(string asFile)
         {
             FileSystemWatcher watcher = new FileSystemWatcher(System.IO.Path.GetDirectoryName(System.Windows.Application.ResourceAssembly.Location) + "\\" + System.IO.Path.GetDirectoryName(asFile), System.IO.Path.GetFileName(asFile));
-            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.CreationTime | NotifyFilters.Size;
+            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.CreationTime | NotifyFilters.Size;
 
 
             // Add event handlers.
@@ -241,20 +247,20 @@ namespace Voicehandler
                 MessageBoxResult result = MessageBox.Show("The global .event/.voice file has been modifed outside the editor.\nDo you want to reload it?", "Database Handler", MessageBoxButton.YesNo);
                 if (result == MessageBoxResult.Yes)
                 {
-                    GlobalData.ClearGlobalData();
-                    if (!String.IsNullOrWhiteSpace(ApplicationSettings.GlobalVoiceFile))
-                    {
-                        LoadVoice(ApplicationSettings.GlobalVoiceFile, true);
-                    }
-                    if (!String.IsNullOrWhiteSpace(ApplicationSettings.GlobalEventFile))
-                    {
-                        LoadEvent(ApplicationSettings.GlobalEventFile, true);
-                    }
-                    // The watcher raises this on a thread-pool thread, so UI controls are only
-                    // touched through the dispatcher.
+                    // The watcher raises this on a thread-pool thread, so the reload, which
+                    // updates controls, runs through the dispatcher.
                     mSubjectCollection.Dispatcher.Invoke(
                     System.Windows.Threading.DispatcherPriority.Normal, (MethodInvoker)delegate()
                     {
+                        GlobalData.ClearGlobalData();
+                        if (!String.IsNullOrWhiteSpace(ApplicationSettings.GlobalVoiceFile))
+                        {
+                            LoadVoice(ApplicationSettings.GlobalVoiceFile, true);
+                        }
+                        if (!String.IsNullOrWhiteSpace(ApplicationSettings.GlobalEventFile))
+                        {
+                            LoadEvent(ApplicationSettings.GlobalEventFile, true);
+                        }
                         mSubjectCollection.UpdateComboBoxes(true);
                     });
                 }
@@ -377,6 +383,8 @@ namespace Voicehandler
                     }
                     catch
                     {
+                        // The saved file can't be compared, so the document counts as changed.
+                        hasChanges = true;
                     }
                 }
 
@@ -485,6 +493,7 @@ namespace Voicehandler
                 {
                     return;
                 }
+                mbChangesChecked = true;
                 this.Close();
             }
 
@@ -858,7 +867,7 @@ namespace Voicehandler
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Settings are saved even when closing is cancelled.
-            e.Cancel = HasChanges();
+            e.Cancel = !mbChangesChecked && HasChanges();
             Properties.Settings.Default.Save();
         }
 
@@ -907,6 +916,10 @@ namespace Voicehandler
         /// </summary>
         private void MenuItem_LoadRecent(object sender, RoutedEventArgs e)
         {
+            if (HasChanges())
+            {
+                return;
+            }
             string sFilename = (sender as MenuItem).Header.ToString();
             NewFile();
             if (sFilename.Length > 0)

@@ -118,7 +118,7 @@ namespace Voicehandler
 
             // SingleFile chooses one combined workbook; otherwise one workbook is written per
             // voice file.
-            if (options.SingleFile)
+            if (options.SingleFile == true)
                 ExportFolder(options.SourceFolder, options.DestFolder, filter, options.DestSuffix);
             else
                 ExportFolderToFiles(options.SourceFolder, options.DestFolder, filter, options.DestSuffix);
@@ -1099,6 +1099,10 @@ namespace Voicehandler
                 // for each line
                 foreach (XmlNode lineNode in node.ChildNodes)
                 {
+                    // Comments have no attributes and hold no line.
+                    if (lineNode is XmlComment)
+                        continue;
+
                     // utf - 16
                     string sLangFileID = lineNode.Attributes[0].Value;
 
@@ -1108,7 +1112,8 @@ namespace Voicehandler
                     // string parsing
                     for (int j = 0; j < lineNode.InnerText.Length; j++)
                     {
-                        if (lineNode.InnerText[j] == '[')
+                        // A '[' with no ']' after it is not a tag, so it is kept as text.
+                        if (lineNode.InnerText[j] == '[' && lineNode.InnerText.IndexOf(']', j) != -1)
                         {
                             int index = j + 1;
                             int end = lineNode.InnerText.IndexOf(']', j);// next ave bracket
@@ -1119,9 +1124,9 @@ namespace Voicehandler
                                 && Char.IsDigit(lineNode.InnerText[j+2]))
                             {
                                 index++; // skip over the [ 
-                                int utfvalue = Int32.Parse(lineNode.InnerText.Substring(index, end - index));
-
-                                translationString += System.Convert.ToChar(utfvalue);
+                                int utfvalue;
+                                if (Int32.TryParse(lineNode.InnerText.Substring(index, end - index), out utfvalue))
+                                    translationString += System.Convert.ToChar(utfvalue);
                             }
 
                             // I don't know if these is enough to correctly handle sequences like [B[tr]. I think probably not... handling it for the moment
@@ -1208,7 +1213,8 @@ namespace Voicehandler
                     // string parsing
                     for (int j = 0; j < lineNode.InnerText.Length; j++)
                     {
-                        if (lineNode.InnerText[j] == '[')
+                        // A '[' with no ']' after it is not a tag, so it is kept as text.
+                        if (lineNode.InnerText[j] == '[' && lineNode.InnerText.IndexOf(']', j) != -1)
                         {
                             int index = j + 1;
                             int end = lineNode.InnerText.IndexOf(']', j);
@@ -1217,9 +1223,9 @@ namespace Voicehandler
                             if (lineNode.InnerText[j + 1] == 'u')// use
                             {
                                 index++; // skip over the [ 
-                                int utfvalue = Int32.Parse(lineNode.InnerText.Substring(index, end - index));
-
-                                origString += System.Convert.ToChar(utfvalue);
+                                int utfvalue;
+                                if (Int32.TryParse(lineNode.InnerText.Substring(index, end - index), out utfvalue))
+                                    origString += System.Convert.ToChar(utfvalue);
                             }
                             else if ((lineNode.InnerText[j + 1] == 'b' && lineNode.InnerText[j + 2] == 'r' && lineNode.InnerText[j + 3] == ']')
                             || (lineNode.InnerText[j + 1] == 'B' && lineNode.InnerText[j + 2] == 'R' && lineNode.InnerText[j + 3] == ']'))

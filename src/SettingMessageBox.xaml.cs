@@ -321,6 +321,7 @@ namespace Voicehandler
 					lVoices.Add(lVoice.VoiceInfo.Name);
 				}
 			}
+			sp.Dispose();
 
 			// The current choice is kept across the rebuild even when that voice is no longer
 			// installed or enabled, so an existing setting is not lost silently.

@@ -190,7 +190,7 @@ namespace Voicehandler
             // its old value. A change in the parent subject or voice also counts as a change here.
             if (HasChanged() || msTimestamp == null)
             {
-                msTimestamp = DateTime.Now.ToString("yyyy-MM-dd hh:mm");
+                msTimestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
             }
             loAttribs.Append(CreateAttribute(apDoc, "Timestamp", msTimestamp));
 

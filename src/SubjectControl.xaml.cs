@@ -961,7 +961,7 @@ namespace Voicehandler
             int blockAlign = (channelCount * 2);
 
             targetStream.Write(RIFF_HEADER, 0, RIFF_HEADER.Length);
-            targetStream.Write(PackageInt(byteStreamSize+42, 4), 0, 4);
+            targetStream.Write(PackageInt(byteStreamSize+36, 4), 0, 4);
             targetStream.Write(FORMAT_WAVE, 0, FORMAT_WAVE.Length);
             targetStream.Write(FORMAT_TAG, 0, FORMAT_TAG.Length);
 

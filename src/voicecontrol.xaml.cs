@@ -486,6 +486,8 @@ namespace Voicehandler
                 }
             }
 
+            // The speaker is released once it has finished speaking.
+            pSpeaker.SpeakCompleted += (s, args) => pSpeaker.Dispose();
             pSpeaker.SpeakAsync(lsText);
         }
 

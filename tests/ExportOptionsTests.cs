@@ -19,6 +19,18 @@ namespace Voicehandler.Tests
             Assert.True(parsed.Stats);
             Assert.Equal("TRFM", parsed.AudioStatus);
             Assert.Equal("PWRS", parsed.TextStatus);
+            Assert.True(parsed.SingleFile);
+        }
+
+        [Fact]
+        public void SingleFileCanBeTurnedOffForOneWorkbookPerFile()
+        {
+            ExportOptions parsed = null;
+            Parser.Default.ParseArguments<ExportOptions>(new[] { "export", "--sourceFolder", "s", "--destFolder", "d", "--singleFile", "false" })
+                .WithParsed(opts => parsed = opts);
+
+            Assert.NotNull(parsed);
+            Assert.False(parsed.SingleFile);
         }
 
         [Fact]
