@@ -30,8 +30,7 @@ namespace Voicehandler
 			// or more keep all their digits.
 			string szNumberPortion = ZeroPadded(nVoice, 3);
 			string szSoundPortion = ZeroPadded(nSound, 3);
-			string a = sScene + "_" + sSubject + "_" + szNumberPortion + "_" + sChar + "_" + szSoundPortion;
-            return a.ToLower();
+            return (sScene + "_" + sSubject + "_" + szNumberPortion + "_" + sChar + "_" + szSoundPortion).ToLower();
 		}
 
 		private static string ZeroPadded(int alNum, int alPadding)

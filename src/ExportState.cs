@@ -307,7 +307,6 @@ namespace Voicehandler
                     desc = "(" + sSubjectType + ") ";
                 desc += sSubjectDesc;
                 currentSheet.Cells[row, 1].Value = desc;
-                currentSheet.Cells[row, 1].Value = desc;
                 int lineCount = App.CountSubstrings(desc, "\r\n");
                 currentSheet.Row(row).CustomHeight = true;
                 currentSheet.Row(row).Height = 4 + (15 * (lineCount + 1));

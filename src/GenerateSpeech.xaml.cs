@@ -333,7 +333,7 @@ new MethodInvoker(
                                     // Little-endian 16-bit sample scaled to the -1..1 range: 16384
                                     // becomes 0.5.
                                     short val = (short)(apStream.ReadByte() | (apStream.ReadByte() << 8));
-                                    (*((float*)((int*)*ptr) + i)) = val / 32768.0f;
+                                    (*ptr)[i] = val / 32768.0f;
                                 }
 
                                 NativeMethods.vorbis_analysis_wrote(ref vorbisDspState, i);

@@ -1091,7 +1091,7 @@ namespace Voicehandler
 
         private void PlayVoiceOver()
         {
-            var element = System.Windows.Input.FocusManager.GetFocusedElement(this) as IInputElement;
+            var element = System.Windows.Input.FocusManager.GetFocusedElement(this);
             var subject = GetParentSubject(element);
             if(subject != null)
             {

@@ -138,32 +138,32 @@ namespace Voicehandler
 
             ExportFilter filter = new ExportFilter();
 
-            filter.includeTextPlaceholder = mTextStatusPlaceholder.IsChecked == true ? true : false;
-            filter.includeTextWritten = mTextStatusWritten.IsChecked == true ? true : false;
-            filter.includeTextRecordable = mTextStatusRecordable.IsChecked == true ? true : false;
-            filter.includeTextShippable = mTextStatusShippable.IsChecked == true ? true : false;
-            filter.includeTextToTranslators = mTextStatusToTranslators.IsChecked == true ? true : false;
-            filter.includeAudioTemp = mAudioStatusTemp.IsChecked == true ? true : false;
-            filter.includeAudioRerecord = mAudioStatusRerecord.IsChecked == true ? true : false;
-            filter.includeAudioFinal = mAudioStatusFinal.IsChecked == true ? true : false;
-            filter.includeAudioMissing = mAudioStatusMissing.IsChecked == true ? true : false;
-            filter.selectCharacters = mSelectCharacters.IsChecked == true ? true : false;
+            filter.includeTextPlaceholder = mTextStatusPlaceholder.IsChecked == true;
+            filter.includeTextWritten = mTextStatusWritten.IsChecked == true;
+            filter.includeTextRecordable = mTextStatusRecordable.IsChecked == true;
+            filter.includeTextShippable = mTextStatusShippable.IsChecked == true;
+            filter.includeTextToTranslators = mTextStatusToTranslators.IsChecked == true;
+            filter.includeAudioTemp = mAudioStatusTemp.IsChecked == true;
+            filter.includeAudioRerecord = mAudioStatusRerecord.IsChecked == true;
+            filter.includeAudioFinal = mAudioStatusFinal.IsChecked == true;
+            filter.includeAudioMissing = mAudioStatusMissing.IsChecked == true;
+            filter.selectCharacters = mSelectCharacters.IsChecked == true;
 
-            Properties.Settings.Default.ExportTextStatusPlaceholder = mTextStatusPlaceholder.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportTextStatusWritten = mTextStatusWritten.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportTextStatusRecordable = mTextStatusRecordable.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportTextStatusShippable = mTextStatusShippable.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportTextStatusToTranslators = mTextStatusToTranslators.IsChecked == true ? true : false;
+            Properties.Settings.Default.ExportTextStatusPlaceholder = mTextStatusPlaceholder.IsChecked == true;
+            Properties.Settings.Default.ExportTextStatusWritten = mTextStatusWritten.IsChecked == true;
+            Properties.Settings.Default.ExportTextStatusRecordable = mTextStatusRecordable.IsChecked == true;
+            Properties.Settings.Default.ExportTextStatusShippable = mTextStatusShippable.IsChecked == true;
+            Properties.Settings.Default.ExportTextStatusToTranslators = mTextStatusToTranslators.IsChecked == true;
 
-            Properties.Settings.Default.ExportAudioStatusTemp = mAudioStatusTemp.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportAudioStatusRerecord = mAudioStatusRerecord.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportAudioStatusFinal = mAudioStatusFinal.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportAudioStatusMissing = mAudioStatusMissing.IsChecked == true ? true : false;
+            Properties.Settings.Default.ExportAudioStatusTemp = mAudioStatusTemp.IsChecked == true;
+            Properties.Settings.Default.ExportAudioStatusRerecord = mAudioStatusRerecord.IsChecked == true;
+            Properties.Settings.Default.ExportAudioStatusFinal = mAudioStatusFinal.IsChecked == true;
+            Properties.Settings.Default.ExportAudioStatusMissing = mAudioStatusMissing.IsChecked == true;
 
-            Properties.Settings.Default.ExportSelectCharacters = mSelectCharacters.IsChecked == true ? true : false;
+            Properties.Settings.Default.ExportSelectCharacters = mSelectCharacters.IsChecked == true;
 
-            Properties.Settings.Default.ExportFolder = mRadioFolder.IsChecked == true ? true : false;
-            Properties.Settings.Default.ExportSingleFile = mSingleFile.IsChecked == true ? true : false;
+            Properties.Settings.Default.ExportFolder = mRadioFolder.IsChecked == true;
+            Properties.Settings.Default.ExportSingleFile = mSingleFile.IsChecked == true;
 
             if (mRadioSingleFile.IsChecked == true)
             {
@@ -336,7 +336,7 @@ namespace Voicehandler
             mSingleFile.IsChecked = Properties.Settings.Default.ExportSingleFile;
 
             // The single-workbook option applies only to folder sources.
-            mSingleFile.IsEnabled = mRadioFolder.IsChecked == true ? true : false;
+            mSingleFile.IsEnabled = mRadioFolder.IsChecked == true;
 
         }
 
@@ -1203,7 +1203,7 @@ namespace Voicehandler
                     // read.
                     if (lineNode is XmlComment)
                     {
-                        mExportState.AddSubjectHeader((lineNode as XmlComment).InnerText, "", "Comment");
+                        mExportState.AddSubjectHeader(lineNode.InnerText, "", "Comment");
                         continue;
                     }
 
@@ -1540,7 +1540,7 @@ namespace Voicehandler
                 {
                     stubIndex++;
 
-                    mExportState.AddStatsActor(stubIndex, a.Key.ToString(), a.Value.nLines, a.Value.nWords);
+                    mExportState.AddStatsActor(stubIndex, a.Key, a.Value.nLines, a.Value.nWords);
                 }
             }
 
@@ -1755,7 +1755,7 @@ namespace Voicehandler
             // Window_Loaded sets the enabled state itself.
             if (!IsLoaded)
                 return;
-            mSingleFile.IsEnabled = mRadioFolder.IsChecked == true ? true : false;
+            mSingleFile.IsEnabled = mRadioFolder.IsChecked == true;
 
         }
 

@@ -68,7 +68,7 @@ namespace Voicehandler
         {
             int nCount = 0;
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                     ++nCount;
             return nCount;
         }
@@ -77,9 +77,9 @@ namespace Voicehandler
             SubjectControl pVoice = null;
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                 {
-                    pVoice = item as UIElement as SubjectControl;
+                    pVoice = item as SubjectControl;
                     // Counts down across SubjectControl children only. If lIndex is past the end,
                     // the last subject found is returned rather than null, and null comes back
                     // only when there are no subjects.
@@ -92,35 +92,35 @@ namespace Voicehandler
         public void SaveEvents(XmlElement apParent, XmlDocument apDoc)
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).SaveEvents(apParent, apDoc);
+                if (item is SubjectControl)
+                    (item as SubjectControl).SaveEvents(apParent, apDoc);
         }
         public void MakeAudioStatusFinal()
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).MakeAudioStatusFinal();
+                if (item is SubjectControl)
+                    (item as SubjectControl).MakeAudioStatusFinal();
         }
 
         public void MakeTextStatusShippable()
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).MakeTextStatusShippable();
+                if (item is SubjectControl)
+                    (item as SubjectControl).MakeTextStatusShippable();
         }
         
         public void MakeTextStatusToTranslators()
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).MakeTextStatusToTranslators();
+                if (item is SubjectControl)
+                    (item as SubjectControl).MakeTextStatusToTranslators();
         }
 
         public void Save(XmlElement apParent, XmlDocument apDoc)
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).Save(apParent, apDoc);
+                if (item is SubjectControl)
+                    (item as SubjectControl).Save(apParent, apDoc);
         }
 
         public HashSet<string> GetFileNames()
@@ -129,9 +129,9 @@ namespace Voicehandler
 
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                 {
-                    SubjectControl pSubj = item as UIElement as SubjectControl;
+                    SubjectControl pSubj = item as SubjectControl;
                     // Every sound file name of every line is collected; the HashSet drops names
                     // shared between lines or subjects.
                     int lLineCount = pSubj.GetLineNum();
@@ -152,9 +152,9 @@ namespace Voicehandler
         {
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                 {
-                    SubjectControl pSubj = item as UIElement as SubjectControl;
+                    SubjectControl pSubj = item as SubjectControl;
                     int lLineCount = pSubj.GetLineNum();
                     for (int n = 0; n < lLineCount; ++n)
                     {
@@ -177,22 +177,22 @@ namespace Voicehandler
         public SubjectControl GetSubject(string asOutput)
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    if ((item as UIElement as SubjectControl).GetSubjectName() == asOutput)
-                        return item as UIElement as SubjectControl;
+                if (item is SubjectControl)
+                    if ((item as SubjectControl).GetSubjectName() == asOutput)
+                        return item as SubjectControl;
             return null;
         }
         public void UpdateComboBoxes(bool abSyncData = false)
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).UpdateComboBoxes(abSyncData);
+                if (item is SubjectControl)
+                    (item as SubjectControl).UpdateComboBoxes(abSyncData);
         }
         public void UpdateSectionList(List<string> sectionList)
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).UpdateSectionList(sectionList);
+                if (item is SubjectControl)
+                    (item as SubjectControl).UpdateSectionList(sectionList);
         }
 
         public void ShowAllOptions()
@@ -201,7 +201,7 @@ namespace Voicehandler
             {
                 // The cast is not checked here, unlike the other loops, so this assumes the grid
                 // holds only SubjectControl children.
-                SubjectControl sc = item as UIElement as SubjectControl;
+                SubjectControl sc = item as SubjectControl;
                 sc.ShowOptions = true;
                 sc.UpdateView();
             }
@@ -210,7 +210,7 @@ namespace Voicehandler
         {
             foreach (var item in mVoiceGrid.Children)
             {
-                SubjectControl sc = item as UIElement as SubjectControl;
+                SubjectControl sc = item as SubjectControl;
                 sc.ShowOptions = false;
                 sc.UpdateView();
             }
@@ -218,8 +218,8 @@ namespace Voicehandler
         public void UpdateView()
         {
             foreach (var item in mVoiceGrid.Children)
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).UpdateView();
+                if (item is SubjectControl)
+                    (item as SubjectControl).UpdateView();
         }
 
         public void Remove( SubjectControl apRemove)
@@ -231,7 +231,7 @@ namespace Voicehandler
                 int lRow = Grid.GetRow(item as UIElement);
                 if (lRow > lVal)
                     Grid.SetRow(item as UIElement, lRow - 1);
-                var subjctrl = item as UIElement as UserControl;
+                var subjctrl = item as UserControl;
                 if (subjctrl != null)
                 {
                     lRow = Grid.GetRow(item as UIElement);
@@ -265,8 +265,8 @@ namespace Voicehandler
             {
                 //Find the desired subject to copy, return the last one found
                 foreach (var item in mVoiceGrid.Children)
-                    if (item as UIElement is SubjectControl)
-                        pSubject = item as UIElement as SubjectControl;
+                    if (item is SubjectControl)
+                        pSubject = item as SubjectControl;
             }
 
             SubjectControl ctrl = new SubjectControl();
@@ -287,7 +287,7 @@ namespace Voicehandler
                     int lRow = Grid.GetRow(item as UIElement);
                     if (lRow > lVal)
                         Grid.SetRow(item as UIElement, lRow + 1);
-                    var subjctrl = item as UIElement as UserControl;
+                    var subjctrl = item as UserControl;
                     if (subjctrl != null)
                     {
                         lRow = Grid.GetRow(item as UIElement);
@@ -319,9 +319,9 @@ namespace Voicehandler
             //We don't take into account sort order or section, so always come from All
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                 {
-                    SubjectControl pCtrl = item as UIElement as SubjectControl;
+                    SubjectControl pCtrl = item as SubjectControl;
                     // Each list is filled from subjects matching every criterion except the one it
                     // feeds. That way, picking a scene still lists all characters valid for it,
                     // and so on.
@@ -346,8 +346,8 @@ namespace Voicehandler
             //Also update those inside
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
-                    (item as UIElement as SubjectControl).UpdateButtonBar();
+                if (item is SubjectControl)
+                    (item as SubjectControl).UpdateButtonBar();
             }
         }
         public void RefreshFiltering(string sSectionName, string sSceneName, string sCharacterName, string sSubjectName, string sDialogSearch, string sFilter)
@@ -357,11 +357,11 @@ namespace Voicehandler
             bool isEntireSectionVisible = (sSectionName == "" || sSectionName == SectionName);
             foreach (var item in mVoiceGrid.Children)
             {
-                if (item as UIElement is SubjectControl)
+                if (item is SubjectControl)
                     if (!isEntireSectionVisible)
                         (item as UIElement).Visibility = Visibility.Collapsed;
                     else
-                        (item as UIElement).Visibility = ( (item as UIElement as SubjectControl).MeetsCriteria
+                        (item as UIElement).Visibility = ( (item as SubjectControl).MeetsCriteria
                             (sSceneName, sCharacterName, sSubjectName, sDialogSearch, sFilter)) ? 
                             Visibility.Visible: Visibility.Collapsed;
             }

@@ -412,7 +412,6 @@ namespace Voicehandler
         }
         public void UpdateFilename()
         {
-            bool bExpanded = this.mOptionExpander.IsExpanded;
         }
         private void mOptionExpander_Expanded(object sender, RoutedEventArgs e)
         {

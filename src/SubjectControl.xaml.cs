@@ -98,8 +98,7 @@ namespace Voicehandler
        
         SectionControl GetSectionControl()
         {
-            SectionControl lparentControl = App.GetFirstParentOfType(this, typeof(SectionControl)) as SectionControl;
-            return lparentControl;
+            return App.GetFirstParentOfType(this, typeof(SectionControl)) as SectionControl;
         }
         public void Save(XmlElement apParent, XmlDocument apDoc)
         {
@@ -731,7 +730,7 @@ namespace Voicehandler
                                             short[] buffer = new short[4096];
                                             for (i = 0; i < vi.channels; i++)
                                             {
-                                                var mono = (float*)pcm[i];
+                                                var mono = pcm[i];
                                                 for (int j = 0; j < samples; j++)
                                                 {
                                                     int S = (int)Math.Floor(mono[j] * 32767.0f * afVolume + 0.5f);
@@ -903,9 +902,8 @@ namespace Voicehandler
                         player.Stream.Seek(0, SeekOrigin.Begin);
                         player.Play();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        string st = ex.Message;
                     }
                 }
                 mfVoiceOffset = 0;
