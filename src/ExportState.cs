@@ -177,23 +177,23 @@ namespace Voicehandler
             // 4 and TextStatus in column 9, giving WIDTH 9.
             for (int i = 0; i < (int)eColumn.LastEnum; i++)
             {
-                eColumn a = (eColumn)i;
+                eColumn column = (eColumn)i;
                 // Translation exports drop actor, comment and status columns; a language file also
                 // drops Character and Direction. Example: translation with langFile gives Line,
                 // the six languages, Context and ID, so WIDTH is 9.
                 if (filter.translation)
                 {
-                    if (a == eColumn.Actor ||
-                        a == eColumn.Comment ||
-                        a == eColumn.AudioStatus ||
-                        a == eColumn.TextStatus)
+                    if (column == eColumn.Actor ||
+                        column == eColumn.Comment ||
+                        column == eColumn.AudioStatus ||
+                        column == eColumn.TextStatus)
                     {
                         continue;
                     }
                     if (langFile)
                     {
-                        if (a == eColumn.Character ||
-                            a == eColumn.Direction)
+                        if (column == eColumn.Character ||
+                            column == eColumn.Direction)
                         {
                             continue;
                         }
@@ -201,23 +201,23 @@ namespace Voicehandler
                 }
                 else
                 {
-                    if (a == eColumn.French ||
-                        a == eColumn.Italian ||
-                        a == eColumn.German ||
-                        a == eColumn.Spanish ||
-                        a == eColumn.Russian ||
-                        a == eColumn.Brazilian_Portuguese)
+                    if (column == eColumn.French ||
+                        column == eColumn.Italian ||
+                        column == eColumn.German ||
+                        column == eColumn.Spanish ||
+                        column == eColumn.Russian ||
+                        column == eColumn.Brazilian_Portuguese)
                     {
                         continue;
                     }
                 }
                 // Dictionary.Add throws on a duplicate key, so columnIndexMap must be cleared
                 // (Reset does this) before AddHeader runs again.
-                columnIndexMap.Add(a, curColIdx + 1);
+                columnIndexMap.Add(column, curColIdx + 1);
                 // columnNames and columnWidths are indexed by the enum value, so both lists must
                 // stay in eColumn order with one entry per member before LastEnum.
-                GetColumnRange(row, a).Value = columnNames[(int)a];
-                GetColumn(a).Width = columnWidths[(int)a];
+                GetColumnRange(row, column).Value = columnNames[(int)column];
+                GetColumn(column).Width = columnWidths[(int)column];
                 curColIdx++;
             }
             // WIDTH is static, so every instance shares the count of visible columns set by the

@@ -750,10 +750,10 @@ namespace Voicehandler
             if (mlSelectedIndex == -1)
                 return;
 
-            float size = 1;
+            float volume = 1;
 
-            if (Single.TryParse(mTxtCharVolume.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out size))
-                GlobalData.mvCharacters[mlSelectedIndex].mfVolume = size;
+            if (Single.TryParse(mTxtCharVolume.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out volume))
+                GlobalData.mvCharacters[mlSelectedIndex].mfVolume = volume;
         }
 
         private void mTxtCharReverb_TextChanged(object sender, TextChangedEventArgs e)
@@ -761,10 +761,10 @@ namespace Voicehandler
             if (mlSelectedIndex == -1)
                 return;
 
-            float size = 1;
+            float volume = 1;
 
-            if (Single.TryParse(mTxtCharReverb.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out size))
-                GlobalData.mvCharacters[mlSelectedIndex].mfReverbVolume = size;
+            if (Single.TryParse(mTxtCharReverb.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out volume))
+                GlobalData.mvCharacters[mlSelectedIndex].mfReverbVolume = volume;
         }
 
         private void mTxtSceneVolume_TextChanged(object sender, TextChangedEventArgs e)
@@ -772,10 +772,10 @@ namespace Voicehandler
             if (mlSelectedIndex == -1)
                 return;
 
-            float size = 1;
+            float volume = 1;
 
-            if (Single.TryParse(mTxtSceneVolume.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out size))
-                GlobalData.mvVoiceScenes[mlSelectedIndex].mfVolume = size;
+            if (Single.TryParse(mTxtSceneVolume.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out volume))
+                GlobalData.mvVoiceScenes[mlSelectedIndex].mfVolume = volume;
         }
 
         private void mTxtSceneReverb_TextChanged(object sender, TextChangedEventArgs e)
@@ -783,10 +783,10 @@ namespace Voicehandler
             if (mlSelectedIndex == -1)
                 return;
 
-            float size = 1;
+            float volume = 1;
 
-            if (Single.TryParse(mTxtSceneReverb.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out size))
-                GlobalData.mvVoiceScenes[mlSelectedIndex].mfReverbVolume = size;
+            if (Single.TryParse(mTxtSceneReverb.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out volume))
+                GlobalData.mvVoiceScenes[mlSelectedIndex].mfReverbVolume = volume;
         }
 
         private void mTxtSpeakerSpread_TextChanged(object sender, TextChangedEventArgs e)
@@ -796,10 +796,10 @@ namespace Voicehandler
 
             // The initial value only matters for the out parameter. On a failed parse the
             // character's setting is left unchanged.
-            float size = 40;
+            float spread = 40;
 
-            if (Single.TryParse(mTxtSpeakerSpread.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out size))
-                GlobalData.mvCharacters[mlSelectedIndex].mfSpeakerSpread = size;
+            if (Single.TryParse(mTxtSpeakerSpread.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out spread))
+                GlobalData.mvCharacters[mlSelectedIndex].mfSpeakerSpread = spread;
         }
 
         private void mTxtEntity_TextChanged(object sender, TextChangedEventArgs e)

@@ -223,16 +223,16 @@ namespace Voicehandler
 				}
 			}
 
-			XmlElement eventScenes = apDoc.CreateElement("Scenes");
-			apParent.AppendChild(eventScenes);
+			XmlElement voiceScenes = apDoc.CreateElement("Scenes");
+			apParent.AppendChild(voiceScenes);
 			for (int i = 0; i < mvVoiceScenes.Count; i++)
 			{
 				if (!mvVoiceScenes[i].mbGlobal)
 				{
-					XmlElement eventScene;
-					eventScene = apDoc.CreateElement("Scene");
-					eventScenes.AppendChild(eventScene);
-					XmlAttributeCollection attributes = eventScene.Attributes;
+					XmlElement voiceScene;
+					voiceScene = apDoc.CreateElement("Scene");
+					voiceScenes.AppendChild(voiceScene);
+					XmlAttributeCollection attributes = voiceScene.Attributes;
 					attributes.Append(CreateAttribute(apDoc, "ID", mvVoiceScenes[i].mlId.ToString()));
 					attributes.Append(CreateAttribute(apDoc, "Name", mvVoiceScenes[i].msName));
 					attributes.Append(CreateAttribute(apDoc, "FocusPrio", mvVoiceScenes[i].mlFocusPrio.ToString()));
@@ -357,19 +357,19 @@ namespace Voicehandler
 				{
 					foreach (XmlNode curScene in node.ChildNodes)
 					{
-						Scene eventScene = AddVoiceScene();
-						eventScene.mbGlobal = abGlobal;
-						int.TryParse(GetAttributeValue(curScene, "ID", "-1"), out eventScene.mlId);
-						eventScene.msName = GetAttributeValue(curScene, "Name", "");
-						eventScene.msDefaultCriteria = GetAttributeValue(curScene, "DefaultCriteria", "");
+						Scene voiceScene = AddVoiceScene();
+						voiceScene.mbGlobal = abGlobal;
+						int.TryParse(GetAttributeValue(curScene, "ID", "-1"), out voiceScene.mlId);
+						voiceScene.msName = GetAttributeValue(curScene, "Name", "");
+						voiceScene.msDefaultCriteria = GetAttributeValue(curScene, "DefaultCriteria", "");
 						// As with characters, keeps the voice scene counter above every id loaded
 						// so far.
-						mlVoiceSceneId = Math.Max(mlVoiceSceneId, eventScene.mlId + 1);
+						mlVoiceSceneId = Math.Max(mlVoiceSceneId, voiceScene.mlId + 1);
 
-						int.TryParse(GetAttributeValue(curScene, "FocusPrio", "0"), out eventScene.mlFocusPrio);
-						if (!float.TryParse(GetAttributeValue(curScene, "Volume", "1"), out eventScene.mfVolume)) eventScene.mfVolume = 1;
-						if (!float.TryParse(GetAttributeValue(curScene, "ReverbVolume", "1"), out eventScene.mfReverbVolume)) eventScene.mfReverbVolume = 1;
-						eventScene.mbForceMaxVol = GetAttributeValue(curScene, "ForceMaxVolume", "False").ToLower() == "true";
+						int.TryParse(GetAttributeValue(curScene, "FocusPrio", "0"), out voiceScene.mlFocusPrio);
+						if (!float.TryParse(GetAttributeValue(curScene, "Volume", "1"), out voiceScene.mfVolume)) voiceScene.mfVolume = 1;
+						if (!float.TryParse(GetAttributeValue(curScene, "ReverbVolume", "1"), out voiceScene.mfReverbVolume)) voiceScene.mfReverbVolume = 1;
+						voiceScene.mbForceMaxVol = GetAttributeValue(curScene, "ForceMaxVolume", "False").ToLower() == "true";
 					}
 				}
 				else if (node.Name == "Effects")//load effects
@@ -402,13 +402,13 @@ namespace Voicehandler
 			{
 				if (node.Name == "Owners")
 				{
-					foreach (XmlNode curChar in node.ChildNodes)
+					foreach (XmlNode curOwner in node.ChildNodes)
 					{
 						Owner owner = AddOwner();
 						owner.mbGlobal = abGlobal;
 
-						int.TryParse(GetAttributeValue(curChar, "ID", "-1"), out owner.mlId);
-						owner.msName = GetAttributeValue(curChar, "Name", "");
+						int.TryParse(GetAttributeValue(curOwner, "ID", "-1"), out owner.mlId);
+						owner.msName = GetAttributeValue(curOwner, "Name", "");
 
 						mlOwnerId = Math.Max(mlOwnerId, owner.mlId + 1);
 					}
@@ -467,10 +467,10 @@ namespace Voicehandler
 
 		static public Scene AddVoiceScene()
 		{
-			Scene eventScene = new Scene();
-			eventScene.mlId = mlVoiceSceneId++;
-			mvVoiceScenes.Add(eventScene);
-			return eventScene;
+			Scene voiceScene = new Scene();
+			voiceScene.mlId = mlVoiceSceneId++;
+			mvVoiceScenes.Add(voiceScene);
+			return voiceScene;
 		}
 
 		/// <summary>

@@ -720,13 +720,13 @@ namespace Voicehandler
             try
             {
                 StreamReader sr = new StreamReader(Path.GetDirectoryName(System.Windows.Application.ResourceAssembly.Location) + "\\" + asFilename + ".voice");
-                string sTest = sr.ReadToEnd();
+                string sText = sr.ReadToEnd();
                 sr.Close();
 
                 // Needed since localizations allow quotes and < in speech;
-                sTest = EscapeCharacters(sTest);
+                sText = EscapeCharacters(sText);
 
-                doc.LoadXml(sTest);
+                doc.LoadXml(sText);
             }
             catch (Exception e)
             {
@@ -804,13 +804,13 @@ namespace Voicehandler
             try
             {
                 StreamReader sr = new StreamReader(Path.GetDirectoryName(System.Windows.Application.ResourceAssembly.Location) + "\\" + asFilename + ".event");
-                string sTest = sr.ReadToEnd();
+                string sText = sr.ReadToEnd();
                 sr.Close();
 
                 // Needed since localizations allow quotes and < in speech;
-                sTest = EscapeCharacters(sTest);
+                sText = EscapeCharacters(sText);
 
-                doc.LoadXml(sTest);
+                doc.LoadXml(sText);
             }
             catch (Exception e)
             {

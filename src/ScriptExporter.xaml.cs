@@ -1159,7 +1159,7 @@ namespace Voicehandler
             return false;
         }
         
-        bool ExportSingleFileLang(string sLangFileNam, string sSourceFile)
+        bool ExportSingleFileLang(string sLangFileName, string sSourceFile)
         {
             XmlDocument xmlFile = new XmlDocument();
             try
@@ -1176,11 +1176,11 @@ namespace Voicehandler
             }
             XmlElement xmlRoot = xmlFile.LastChild as XmlElement;
 
-            mExportState.currentSheet = mExportState.excel.Workbook.Worksheets.Add(sLangFileNam);
+            mExportState.currentSheet = mExportState.excel.Workbook.Worksheets.Add(sLangFileName);
 
             mExportState.Reset();
             mExportState.langFile = true;
-            mExportState.currentVoiceFile = sLangFileNam;
+            mExportState.currentVoiceFile = sLangFileName;
             mExportState.AddHeader();
 
             int line = 0;
@@ -1582,9 +1582,7 @@ namespace Voicehandler
                 // we now have a single spoken line per sound block within the XML line
                 
                 int soundIndex = 0;
-                // Despite the name, this ends up false when at least one Sound of the line has no
-                // audio file.
-                bool isAudioMissing = true;
+                bool allAudioFound = true;
                 foreach (XmlElement lineSound in lineSounds)
                 {
                     string fileName = GetAttr(lineSound, "FileName", ""); // unnamed will be ""
@@ -1598,7 +1596,7 @@ namespace Voicehandler
                     if (ApplicationSettings.FindAudioFile(fileName + ".ogg") == "")
                     {
                         lineSound.SetAttribute("ExportFileMissing", "True");
-                        isAudioMissing = false;
+                        allAudioFound = false;
                     }
 
                     lineSound.SetAttribute("ExportFileID", fileName);
@@ -1609,7 +1607,7 @@ namespace Voicehandler
                 // With bFixAudioStatus set, one missing sound marks the whole line
                 // AudioStatus="Missing". AnalyseSubject passes false, so the stats pass leaves the
                 // attribute as it is.
-                if (!isAudioMissing && bFixAudioStatus)
+                if (!allAudioFound && bFixAudioStatus)
                 {
                     lineElem.SetAttribute("AudioStatus", "Missing");
                 }

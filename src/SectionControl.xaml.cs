@@ -137,11 +137,11 @@ namespace Voicehandler
                     int lLineCount = pSubj.GetLineNum();
                     for (int n = 0; n < lLineCount; ++n)
                     {
-                        VoiceControl pSnd = pSubj.GetLine(n);
-                        int lSoundCount = pSnd.GetSoundNum(false);
+                        VoiceControl pLine = pSubj.GetLine(n);
+                        int lSoundCount = pLine.GetSoundNum(false);
                         for (int l = 0; l < lSoundCount; ++l)
                         {
-                            voicelist.Add(pSnd.GetSound(l).GetFileName());
+                            voicelist.Add(pLine.GetSound(l).GetFileName());
                         }
                     }
                 }
@@ -158,11 +158,11 @@ namespace Voicehandler
                     int lLineCount = pSubj.GetLineNum();
                     for (int n = 0; n < lLineCount; ++n)
                     {
-                        VoiceControl pSnd = pSubj.GetLine(n);
-                        int lSoundCount = pSnd.GetSoundNum(false);
+                        VoiceControl pLine = pSubj.GetLine(n);
+                        int lSoundCount = pLine.GetSoundNum(false);
                         for (int l = 0; l < lSoundCount; ++l)
                         {
-                            pSnd.GetSound(l).AutoGenerateFilename();
+                            pLine.GetSound(l).AutoGenerateFilename();
                         }
                     }
                 }

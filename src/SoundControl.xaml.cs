@@ -406,9 +406,9 @@ namespace Voicehandler
             string sCharacter = loVCtrl.GetCharacter() == null ? "<null>" : loVCtrl.GetCharacter().msName;
             // Rows are zero-based in the Grid, so 1 is added. The first line in the first voice
             // gives 1 and 1.
-            int lRow = Grid.GetRow(this) + 1;
-            int lRow2 = Grid.GetRow(loVCtrl) + 1;
-            return App.GenerateFileName(sSceneName, sSubjectName, lRow2, sCharacter, lRow);
+            int lSoundRow = Grid.GetRow(this) + 1;
+            int lLineRow = Grid.GetRow(loVCtrl) + 1;
+            return App.GenerateFileName(sSceneName, sSubjectName, lLineRow, sCharacter, lSoundRow);
         }
         public void UpdateFilename()
         {

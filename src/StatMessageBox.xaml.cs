@@ -17,9 +17,9 @@ namespace Voicehandler
         /// Text goes into a Label inside a ScrollViewer, so long content scrolls instead of being
         /// cut off.
         /// </summary>
-        private void SetContent(string asContnt)
+        private void SetContent(string asContent)
         {
-            mText.Content = asContnt;
+            mText.Content = asContent;
         }
 
         /// <summary>

@@ -367,31 +367,31 @@ namespace Voicehandler
             aTimer.Interval = new TimeSpan(0, 0, 0, 0, 10);
             aTimer.Start();
         }
-        double GetOffsetX(UIElement aA)
+        double GetOffsetX(UIElement apElement)
         {
-            return aA.TransformToAncestor(this).Transform(new Point(0, 0)).X;
+            return apElement.TransformToAncestor(this).Transform(new Point(0, 0)).X;
         }
-        double GetOffsetY(UIElement aA)
+        double GetOffsetY(UIElement apElement)
         {
-            return aA.TransformToAncestor(this).Transform(new Point(0, 0)).Y;
+            return apElement.TransformToAncestor(this).Transform(new Point(0, 0)).Y;
         }
-        void CreateLines(Control aA, Control aB)
+        void CreateLines(Control apFrom, Control apTo)
         {
-            if (GetOffsetY(aA) < GetOffsetY(aB))
+            if (GetOffsetY(apFrom) < GetOffsetY(apTo))
             {
                 Line lX = new Line();
-                lX.X1 = Math.Round(GetOffsetX(aA) + aA.Width / 2) + 0.5;
-                lX.Y1 = Math.Round(GetOffsetY(aA) + aA.Height + 5) + 0.5;
+                lX.X1 = Math.Round(GetOffsetX(apFrom) + apFrom.Width / 2) + 0.5;
+                lX.Y1 = Math.Round(GetOffsetY(apFrom) + apFrom.Height + 5) + 0.5;
                 lX.X2 = lX.X1;
-                lX.Y2 = Math.Round(GetOffsetY(aB) + aB.Height / 2) + 0.5;
+                lX.Y2 = Math.Round(GetOffsetY(apTo) + apTo.Height / 2) + 0.5;
                 lX.StrokeThickness = 1;
                 lX.Stroke = Brushes.Black;
                 mMainGrid.Children.Add(lX);
                 mvLines.Add(lX);
                 Line lY = new Line();
-                lY.X1 = Math.Round(GetOffsetX(aA) + aA.Width / 2) + 0.5;
-                lY.Y1 = Math.Round(GetOffsetY(aB) + aB.Height / 2) + 0.5;
-                lY.X2 = Math.Round(GetOffsetX(aB) - 5) + 0.5;
+                lY.X1 = Math.Round(GetOffsetX(apFrom) + apFrom.Width / 2) + 0.5;
+                lY.Y1 = Math.Round(GetOffsetY(apTo) + apTo.Height / 2) + 0.5;
+                lY.X2 = Math.Round(GetOffsetX(apTo) - 5) + 0.5;
                 lY.Y2 = lY.Y1;
                 lY.StrokeThickness = 1;
                 lY.Stroke = Brushes.Black;
@@ -401,9 +401,9 @@ namespace Voicehandler
             else
             {
                 Line lY = new Line();
-                lY.X1 = Math.Round(GetOffsetX(aA) + aA.Width + 5) + 0.5;
-                lY.Y1 = Math.Round(GetOffsetY(aB) + aB.Height / 2) + 0.5;
-                lY.X2 = Math.Round(GetOffsetX(aB) - 5) + 0.5;
+                lY.X1 = Math.Round(GetOffsetX(apFrom) + apFrom.Width + 5) + 0.5;
+                lY.Y1 = Math.Round(GetOffsetY(apTo) + apTo.Height / 2) + 0.5;
+                lY.X2 = Math.Round(GetOffsetX(apTo) - 5) + 0.5;
                 lY.Y2 = lY.Y1;
                 lY.StrokeThickness = 1;
                 lY.Stroke = Brushes.Black;
@@ -428,8 +428,8 @@ namespace Voicehandler
             {
                 if (System.Windows.MessageBox.Show("Are you sure you want to remove the Subject?", "Are you sure?", MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                 {
-                    SectionControl parenSection = App.GetFirstParentOfType(this.Parent as FrameworkElement, typeof(SectionControl)) as SectionControl;
-                    parenSection.Remove(this);
+                    SectionControl parentSection = App.GetFirstParentOfType(this.Parent as FrameworkElement, typeof(SectionControl)) as SectionControl;
+                    parentSection.Remove(this);
                 }
                 else
                     return;
@@ -498,15 +498,15 @@ namespace Voicehandler
         }
         private void mCbEffect_DropDownOpened(object sender, EventArgs e)
         {
-            Effect vOldScene = null;
+            Effect vOldEffect = null;
             if (mCbEffect.SelectedItem != null && (mCbEffect.SelectedItem as ComboBoxItem).Content is Effect)
-                vOldScene = (mCbEffect.SelectedItem as ComboBoxItem).Content as Effect;
+                vOldEffect = (mCbEffect.SelectedItem as ComboBoxItem).Content as Effect;
             mCbEffect.Items.Clear();
             for (int q = 0; q < GlobalData.GetEffectNum(); q++)
             {
                 ComboBoxItem cbi = new ComboBoxItem();
                 cbi.Content = GlobalData.GetEffectAt(q);
-                cbi.IsSelected = vOldScene == cbi.Content;
+                cbi.IsSelected = vOldEffect == cbi.Content;
                 mCbEffect.Items.Add(cbi);
             }
         }

@@ -123,9 +123,9 @@ namespace Voicehandler
 
         public XmlAttribute CreateAttribute(XmlDocument apDoc, string asName, string asContent)
         {
-            XmlAttribute pNamespaceAttribute = apDoc.CreateAttribute(asName);
-            pNamespaceAttribute.Value = asContent;
-            return pNamespaceAttribute;
+            XmlAttribute pAttribute = apDoc.CreateAttribute(asName);
+            pAttribute.Value = asContent;
+            return pAttribute;
         }
 
         public void Save(XmlElement apParent, XmlDocument apDoc)
@@ -514,19 +514,19 @@ namespace Voicehandler
         /// </summary>
         public SoundControl GetSound(int lIndex)
         {
-            SoundControl pLine = null;
+            SoundControl pSound = null;
 
             foreach (UIElement child in soundGrid.Children)
             {
                 if (child is SoundControl)
                 {
-                    pLine = child as SoundControl;
+                    pSound = child as SoundControl;
 
                     if (lIndex-- == 0) break;
                 }
             }
 
-            return pLine;
+            return pSound;
         }
 
         public Character GetCharacter()
