@@ -877,11 +877,11 @@ namespace Voicehandler
                     {
                         if (mfVoicePadding - mfVoiceOffset > 0 && mLastVoiceData.Count > 0)
                         {
-                            int offs = mLastVoiceData.Count - (int)((mfVoicePadding - mfVoiceOffset) * lRate * 2);
-                            offs /= lChan * 2;
-                            offs *= lChan * 2;
+                            int offs = mLastVoiceData.Count - (int)((mfVoicePadding - mfVoiceOffset) * lRate * BYTES_PER_SAMPLE);
+                            offs /= lChan * BYTES_PER_SAMPLE;
+                            offs *= lChan * BYTES_PER_SAMPLE;
                             offs = Math.Max(0, offs);
-                            for (int q = 0, q1 = offs; q1 < mLastVoiceData.Count && q < vData.Count; q1 += 2, q += 2)
+                            for (int q = 0, q1 = offs; q1 < mLastVoiceData.Count && q < vData.Count; q1 += BYTES_PER_SAMPLE, q += BYTES_PER_SAMPLE)
                             {
                                 short l = BitConverter.ToInt16(mLastVoiceData.ToArray(), q1);
                                 int r = BitConverter.ToInt16(vData.ToArray(), q);
@@ -936,7 +936,7 @@ namespace Voicehandler
                         if (float.TryParse(vControl.mTxtVoiceOffset.Text, out fDelay))
                             mfVoiceOffset = fDelay;
                     }
-                    float fTime = (float)vData.Count / (lRate * lChan * 2) + (mfVoiceOffset - mfVoicePadding);
+                    float fTime = (float)vData.Count / (lRate * lChan * BYTES_PER_SAMPLE) + (mfVoiceOffset - mfVoicePadding);
                     int lSeconds = (int)fTime;
                     int lMilli = (int)((fTime - lSeconds) * 1000);
                     (sender as DispatcherTimer).Interval = new TimeSpan(0, 0, 0, lSeconds, lMilli);
@@ -955,8 +955,8 @@ namespace Voicehandler
         static byte[] SUBCHUNK_ID = { 0x64, 0x61, 0x74, 0x61 };
         public static void WriteHeader(Stream targetStream, int byteStreamSize, int channelCount, int sampleRate)
         {
-            int byteRate = (sampleRate * channelCount * 2);
-            int blockAlign = (channelCount * 2);
+            int byteRate = (sampleRate * channelCount * BYTES_PER_SAMPLE);
+            int blockAlign = (channelCount * BYTES_PER_SAMPLE);
 
             targetStream.Write(RIFF_HEADER, 0, RIFF_HEADER.Length);
             targetStream.Write(PackageInt(byteStreamSize+36, 4), 0, 4);
